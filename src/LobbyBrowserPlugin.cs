@@ -791,7 +791,7 @@ namespace LocalLobbyBrowser
                 Lobby captured = lobby;
                 Button join = MakeButton(row, "Войти", delegate { RequestJoin(captured); });
                 Top(join.transform as RectTransform, -196, 23, -14, 54, true);
-                join.GetComponentInChildren<TMP_Text>().fontSize = 28;
+                join.GetComponentInChildren<TMP_Text>(true).fontSize = 28;
                 bool compatible = BrowserPolicy.CanJoin(Application.version, lobby.Version, lobby.Players, lobby.Capacity);
                 join.gameObject.AddComponent<JoinableRow>().Allowed = compatible;
                 join.interactable = compatible && !searching && !joining;
