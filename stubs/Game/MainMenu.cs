@@ -11,7 +11,7 @@ public sealed class MainMenuManager : MonoBehaviour
     private static MainMenuManager instance;
     public static bool IsInMenu { get; private set; }
 
-    private void Awake() { instance = this; }
+    private void Awake() { instance = this; IsInMenu = false; }
 
     /// <summary>Shows the menu on its first screen, or hides it for a session.</summary>
     public static void ToggleMenu(bool show)
