@@ -200,6 +200,9 @@ public class JobTests
         Assert.Contains("\"Active\":true", game.Read("BepInEx/config/LobbyBrowser-bans.json"));
         Assert.Contains("BannedSteamIds = " + Alice, game.Config);
         Assert.Contains("members " + Local + " limit", game.Run("enter " + Alice + " Alice", "wait 2.1", "lobbies"));
+        game.Restart();
+        game.Host();
+        Assert.Contains("Alice · " + Alice + " | Abuse / harassment", game.Run("esc", "wait 0.6", "click Bans", "show"));
     }
 
     [Fact]

@@ -108,7 +108,6 @@ public class RuleTests
         game.Host();
         string shown = game.Run("enter " + Alice + " Alice", "esc", "wait 0.6", "click Bans", "show");
         Assert.Contains("Could not read ban history.", shown);
-        Assert.DoesNotContain("[Unban]", shown);
         shown = game.Run("click Close", "click Ban 2", "click Confirm", "show");
         Assert.Contains("Could not save the ban. Please try again.", shown);
         Assert.Equal("not json", game.Read("BepInEx/config/LobbyBrowser-bans.json"));

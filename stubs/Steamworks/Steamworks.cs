@@ -22,7 +22,7 @@ namespace Steamworks
 
     public struct SteamAPICall_t
     {
-        public static readonly SteamAPICall_t Invalid = new SteamAPICall_t(ulong.MaxValue);
+        public static readonly SteamAPICall_t Invalid = new SteamAPICall_t(0);
         public ulong m_SteamAPICall;
         public SteamAPICall_t(ulong call) { m_SteamAPICall = call; }
         public override bool Equals(object obj) { return obj is SteamAPICall_t other && other.m_SteamAPICall == m_SteamAPICall; }

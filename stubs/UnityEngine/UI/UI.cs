@@ -26,7 +26,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None, Automatic, Explicit }
+        public enum Mode { None, Explicit }
         public Mode mode;
         public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
     }
@@ -46,10 +46,10 @@ namespace UnityEngine.UI
 
     public class ScrollRect : MonoBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic, Clamped }
         public RectTransform viewport, content;
         public bool horizontal = true, vertical = true;
-        public MovementType movementType = MovementType.Elastic;
+        public MovementType movementType;
         public float scrollSensitivity = 1;
     }
 
