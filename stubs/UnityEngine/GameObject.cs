@@ -52,7 +52,7 @@ namespace UnityEngine
             foreach (var component in Components.Skip(1).ToArray()) component.DestroyNow();
             foreach (Transform child in transform) child.gameObject.DestroyNow();
             transform.SetParent(null, false);
-            transform.Forget();
+            transform.DestroyNow();
             base.DestroyNow();
         }
     }
@@ -67,8 +67,6 @@ namespace UnityEngine
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return owner.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return owner.GetComponentsInChildren<T>(includeInactive); }
-
-        internal void Forget() { base.DestroyNow(); }
 
         internal override void DestroyNow()
         {
