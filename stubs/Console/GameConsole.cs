@@ -9,8 +9,6 @@ using Steamworks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Localization;
-using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 
 public sealed class GameConsole
@@ -35,7 +33,7 @@ public sealed class GameConsole
                 case "type": Type(words[1], Rest(2)); break;
                 case "esc": UnityEngine.Object.FindAnyObjectByType<PauseManager>()?.PauseInput(); break;
                 case "wait": for (float left = float.Parse(words[1], CultureInfo.InvariantCulture); left > 0.0001f; left -= StandInGame.FrameTime) StandInGame.Frame(); break;
-                case "locale": LocalizationSettings.SelectedLocale = new Locale { Identifier = new LocaleIdentifier { Code = words[1] } }; break;
+                case "locale": StandInGame.SetLocale(words[1]); break;
                 case "steam" when words[1] == "delay": SteamWorld.Delay = float.Parse(words[2], CultureInfo.InvariantCulture); break;
                 case "steam": SteamWorld.LoggedOn = words[1] == "on"; break;
                 case "lobby": NewLobby(Id(1), words[2], int.Parse(words[3], CultureInfo.InvariantCulture), words[4], Rest(5)); break;

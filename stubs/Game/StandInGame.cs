@@ -3,7 +3,6 @@
 using System.IO;
 using BepInEx.Bootstrap;
 using Steamworks;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Localization;
@@ -22,7 +21,7 @@ public static class StandInGame
     {
         Time.unscaledTime = 0;
         Application.version = Version;
-        LocalizationSettings.SelectedLocale = new Locale { Identifier = new LocaleIdentifier { Code = "en" } };
+        SetLocale("en");
         UnityWebRequest.WebFolder = Path.Combine(Path.GetFullPath(root), "web");
         SteamWorld.Reset(SteamId, PersonaName);
         Chainloader.Start(root);
@@ -36,6 +35,9 @@ public static class StandInGame
     }
 
     public static void Frame() { MonoBehaviour.Frame(FrameTime); }
+
+    /// <summary>The game's selected locale (ru, en).</summary>
+    public static void SetLocale(string code) { LocalizationSettings.SelectedLocale = new Locale { Identifier = new LocaleIdentifier { Code = code } }; }
 
     /// <summary>Every object is destroyed, OnDestroy called, and Steam shut down.</summary>
     public static void Quit()
