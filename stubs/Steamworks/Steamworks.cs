@@ -109,40 +109,29 @@ namespace Steamworks
         private static List<ulong> matches = new List<ulong>();
 
         private static SteamLobby Lobby(CSteamID id) { SteamWorld.Ready(); return SteamWorld.Find(id.m_SteamID); }
-        private static bool Owned(SteamLobby lobby) { return lobby != null && lobby.Owner == SteamWorld.LocalUser; }
+        /// <summary>Only the lobby's owner changes its settings; false for anyone else.</summary>
+        private static bool AsOwner(CSteamID id, Action<SteamLobby> change)
+        {
+            var lobby = Lobby(id);
+            if (lobby == null || lobby.Owner != SteamWorld.LocalUser) return false;
+            change(lobby);
+            return true;
+        }
 
         public static CSteamID GetLobbyOwner(CSteamID steamIDLobby) { return new CSteamID(Lobby(steamIDLobby)?.Owner ?? 0); }
         public static int GetNumLobbyMembers(CSteamID steamIDLobby) { return Lobby(steamIDLobby)?.Members.Count ?? 0; }
         public static int GetLobbyMemberLimit(CSteamID steamIDLobby) { return Lobby(steamIDLobby)?.Limit ?? 0; }
 
-        public static bool SetLobbyMemberLimit(CSteamID steamIDLobby, int cMaxMembers)
-        {
-            var lobby = Lobby(steamIDLobby);
-            if (!Owned(lobby)) return false;
-            lobby.Limit = cMaxMembers;
-            return true;
-        }
+        public static bool SetLobbyMemberLimit(CSteamID steamIDLobby, int cMaxMembers) { return AsOwner(steamIDLobby, lobby => lobby.Limit = cMaxMembers); }
 
-        public static bool SetLobbyType(CSteamID steamIDLobby, ELobbyType eLobbyType)
-        {
-            var lobby = Lobby(steamIDLobby);
-            if (!Owned(lobby)) return false;
-            lobby.Type = eLobbyType;
-            return true;
-        }
+        public static bool SetLobbyType(CSteamID steamIDLobby, ELobbyType eLobbyType) { return AsOwner(steamIDLobby, lobby => lobby.Type = eLobbyType); }
 
         public static string GetLobbyData(CSteamID steamIDLobby, string pchKey)
         {
             return Lobby(steamIDLobby) is SteamLobby lobby && lobby.Data.TryGetValue(pchKey, out string value) ? value : "";
         }
 
-        public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue)
-        {
-            var lobby = Lobby(steamIDLobby);
-            if (!Owned(lobby)) return false;
-            lobby.Data[pchKey] = pchValue;
-            return true;
-        }
+        public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue) { return AsOwner(steamIDLobby, lobby => lobby.Data[pchKey] = pchValue); }
 
         /// <summary>Every lobby is in one place here, so each distance takes them all.</summary>
         public static void AddRequestLobbyListDistanceFilter(ELobbyDistanceFilter eLobbyDistanceFilter) { SteamWorld.Ready(); }
