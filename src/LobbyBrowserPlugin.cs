@@ -640,7 +640,7 @@ namespace LocalLobbyBrowser
             searchInput.gameObject.SetActive(true);
             searchInput.textComponent.fontSize = 26;
             searchInput.onValueChanged.AddListener(delegate(string value) { query = value; listDirty = true; });
-            var searchText = Label(searchInput.transform, "Поиск лобби", 24);
+            var searchText = Label(searchInput.transform, Localize("Поиск лобби"), 24);
             Stretch(searchText.rectTransform, 14, 0, 14, 0);
             searchText.color = new Color(1, 1, 1, 0.65f);
             searchInput.placeholder = searchText;
@@ -652,11 +652,11 @@ namespace LocalLobbyBrowser
             versionLabel = versionButton.GetComponentInChildren<TMP_Text>();
             versionLabel.fontSize = 25;
             SetVersionLabel();
-            var scope = Label(browser, "Steam  ·  Весь мир  ·  " + Application.version, 23);
+            var scope = Label(browser, Localize("Steam  ·  Весь мир  ·  " + Application.version), 23);
             Top(scope.rectTransform, 390, 72, 0, 44, true);
             scope.alignment = TextAlignmentOptions.Right;
             scope.color = new Color(1, 1, 1, 0.75f);
-            statusText = Label(browser, status, 23);
+            statusText = Label(browser, Localize(status), 23);
             Top(statusText.rectTransform, 0, 130, 0, 58, true);
             statusText.alignment = TextAlignmentOptions.TopLeft;
 
@@ -678,7 +678,7 @@ namespace LocalLobbyBrowser
             scroll.vertical = true;
             scroll.movementType = ScrollRect.MovementType.Clamped;
             scroll.scrollSensitivity = 35;
-            emptyTitle = Label(scrollArea, "Лобби не найдены", 32);
+            emptyTitle = Label(scrollArea, Localize("Лобби не найдены"), 32);
             Stretch(emptyTitle.rectTransform, 20, 0, 20, 0);
             emptyTitle.alignment = TextAlignmentOptions.Center;
 
@@ -702,7 +702,7 @@ namespace LocalLobbyBrowser
                 serverNameInput.characterLimit = 64;
                 serverNameInput.SetTextWithoutNotify(serverName.Value);
                 serverNameInput.textComponent.fontSize = 26;
-                var placeholder = Label(serverNameInput.transform, "Название сервера", 25);
+                var placeholder = Label(serverNameInput.transform, Localize("Название сервера"), 25);
                 Stretch(placeholder.rectTransform, 14, 0, 14, 0);
                 placeholder.color = new Color(1, 1, 1, 0.65f);
                 serverNameInput.placeholder = placeholder;
@@ -777,7 +777,7 @@ namespace LocalLobbyBrowser
                 Image original = buttonTemplate.GetComponent<Image>();
                 image.sprite = original.sprite; image.type = original.type;
                 image.color = new Color(0.13f, 0.23f, 0.33f, 0.45f);
-                var name = Label(row, lobby.Name, 29);
+                var name = Label(row, lobby.Name == "Лобби " + lobby.Id.m_SteamID ? Localize(lobby.Name) : lobby.Name, 29);
                 Top(name.rectTransform, 20, 10, -220, 38);
                 name.overflowMode = TextOverflowModes.Ellipsis;
                 var host = Label(row, lobby.Host, 22);
@@ -1000,7 +1000,7 @@ namespace LocalLobbyBrowser
             TMP_Text text = Instantiate(textTemplate, parent);
             text.name = "Label";
             text.gameObject.SetActive(true);
-            text.text = Localize(value);
+            text.text = value;
             // Rich text is off, so Steam names and lobby data are shown as literal text.
             text.richText = false;
             text.fontSize = size;

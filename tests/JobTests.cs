@@ -53,8 +53,12 @@ public class JobTests
         game.Run("enter 76561198000000004 Carol " + pond);
         game.Lobby("76561198000000005 Dave 4 0.9.0 Old lake");
         game.Lobby("76561198000000006 Eve 1 1.0.0 Full");
+        game.Lobby("76561198000000007 Войти 4 1.0.0 Лобби Васи");
         string shown = game.Run("click Join Game", "wait 0.3", "show");
-        Assert.Contains("Lobbies found: 2", shown);
+        Assert.Contains("Lobbies found: 3", shown);
+        // Names are shown as they are, not translated.
+        Assert.Contains("Лобби Васи", shown);
+        Assert.Contains("Войти", shown);
         Assert.Contains("2/4  ·  1.0.0", shown);
         Assert.True(shown.IndexOf("Pond") < shown.IndexOf("Lobby " + bob));
         Assert.DoesNotContain("Old lake", shown);
