@@ -640,7 +640,7 @@ namespace LocalLobbyBrowser
             searchInput.gameObject.SetActive(true);
             searchInput.textComponent.fontSize = 26;
             searchInput.onValueChanged.AddListener(delegate(string value) { query = value; listDirty = true; });
-            var searchText = Label(searchInput.transform, Localize("Поиск лобби"), 24);
+            var searchText = Label(searchInput.transform, "Поиск лобби", 24);
             Stretch(searchText.rectTransform, 14, 0, 14, 0);
             searchText.color = new Color(1, 1, 1, 0.65f);
             searchInput.placeholder = searchText;
@@ -652,11 +652,11 @@ namespace LocalLobbyBrowser
             versionLabel = versionButton.GetComponentInChildren<TMP_Text>();
             versionLabel.fontSize = 25;
             SetVersionLabel();
-            var scope = Label(browser, Localize("Steam  ·  Весь мир  ·  " + Application.version), 23);
+            var scope = Label(browser, "Steam  ·  Весь мир  ·  " + Application.version, 23);
             Top(scope.rectTransform, 390, 72, 0, 44, true);
             scope.alignment = TextAlignmentOptions.Right;
             scope.color = new Color(1, 1, 1, 0.75f);
-            statusText = Label(browser, Localize(status), 23);
+            statusText = Label(browser, status, 23);
             Top(statusText.rectTransform, 0, 130, 0, 58, true);
             statusText.alignment = TextAlignmentOptions.TopLeft;
 
@@ -678,7 +678,7 @@ namespace LocalLobbyBrowser
             scroll.vertical = true;
             scroll.movementType = ScrollRect.MovementType.Clamped;
             scroll.scrollSensitivity = 35;
-            emptyTitle = Label(scrollArea, Localize("Лобби не найдены"), 32);
+            emptyTitle = Label(scrollArea, "Лобби не найдены", 32);
             Stretch(emptyTitle.rectTransform, 20, 0, 20, 0);
             emptyTitle.alignment = TextAlignmentOptions.Center;
 
@@ -702,7 +702,7 @@ namespace LocalLobbyBrowser
                 serverNameInput.characterLimit = 64;
                 serverNameInput.SetTextWithoutNotify(serverName.Value);
                 serverNameInput.textComponent.fontSize = 26;
-                var placeholder = Label(serverNameInput.transform, Localize("Название сервера"), 25);
+                var placeholder = Label(serverNameInput.transform, "Название сервера", 25);
                 Stretch(placeholder.rectTransform, 14, 0, 14, 0);
                 placeholder.color = new Color(1, 1, 1, 0.65f);
                 serverNameInput.placeholder = placeholder;
