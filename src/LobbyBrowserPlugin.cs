@@ -354,7 +354,7 @@ namespace LocalLobbyBrowser
                 if (speaker != owner || size < 1 || size > buffer.Length || type != EChatEntryType.k_EChatEntryTypeChatMsg) return;
                 // Trailing NULs are trimmed before parsing. Messages without the marker are
                 // ignored before any JSON parsing.
-                var text = Encoding.UTF8.GetString(buffer, 0, size).TrimEnd('\0'); if (!text.Contains("HTFLB_MODERATION_1")) return;
+                var text = Encoding.UTF8.GetString(buffer, 0, size).TrimEnd('\0'); if (!text.Contains(ModerationPolicy.Protocol)) return;
                 var message = Parse<ModerationMessage>(text);
                 if (!ModerationPolicy.AcceptNotice(lobby.m_SteamID, data.m_ulSteamIDLobby, speaker.m_SteamID, owner.m_SteamID, message.Target, Steamworks.SteamUser.GetSteamID().m_SteamID, message.Protocol, message.Reason)) return;
                 // The client leaves the lobby and returns to the menu before the explanation
