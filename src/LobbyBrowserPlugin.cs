@@ -163,7 +163,6 @@ namespace LocalLobbyBrowser
         /// Last lobby the mod manifest was written to.
         /// </summary>
         private ulong manifestLobby;
-        private RectTransform modDialog;
 
         private void Awake()
         {
@@ -245,7 +244,7 @@ namespace LocalLobbyBrowser
                 {
                     // An ID found in the config but not active in the history gets an "Other"
                     // entry with an empty date. The history view shows "—" for that date.
-                    ulong old; if (ulong.TryParse(id, out old) && !banHistory.Any(x => x.SteamId == id && x.Active)) banHistory.Add(new BanEntry { SteamId = id, Name = id, Reason = "4", BannedUtc = "", Active = true });
+                    if (ulong.TryParse(id, out _) && !banHistory.Any(x => x.SteamId == id && x.Active)) banHistory.Add(new BanEntry { SteamId = id, Name = id, Reason = "4", BannedUtc = "", Active = true });
                 }
                 // The config list is rebuilt from active history entries, with duplicates and
                 // non-numeric IDs dropped, so both stores agree after loading.
@@ -383,11 +382,11 @@ namespace LocalLobbyBrowser
             // Rows are 114 px apart. The height is at least one row, so the empty or error message
             // still fits.
             body.sizeDelta = new Vector2(0, Math.Max(1, entries.Length) * 114);
-            var refreshers = new List<Action>(); int index = 0;
-            foreach (var item in entries)
+            int index = 0;
+            foreach (var entry in entries)
             {
-                float y = index++ * 114; var entry = item; var text = Label(body, "", 23); Top(text.rectTransform, 4, y, -210, 108); text.textWrappingMode = TextWrappingModes.Normal;
-                Action refresh = () => { string when = DateTime.TryParse(entry.BannedUtc, out var parsed) ? parsed.ToLocalTime().ToString("g") : "—"; text.text = BrowserPolicy.Clean(entry.Name, 40) + " · " + entry.SteamId + "\n" + ReasonText(entry.Reason) + " · " + when + "\n" + (entry.Active ? (Russian ? "Бан действует" : "Banned") : (Russian ? "Бан снят" : "Unbanned")); }; refreshers.Add(refresh); refresh();
+                float y = index++ * 114; var text = Label(body, "", 23); Top(text.rectTransform, 4, y, -210, 108); text.textWrappingMode = TextWrappingModes.Normal;
+                Action refresh = () => { string when = DateTime.TryParse(entry.BannedUtc, out var parsed) ? parsed.ToLocalTime().ToString("g") : "—"; text.text = BrowserPolicy.Clean(entry.Name, 40) + " · " + entry.SteamId + "\n" + ReasonText(entry.Reason) + " · " + when + "\n" + (entry.Active ? (Russian ? "Бан действует" : "Banned") : (Russian ? "Бан снят" : "Unbanned")); }; refresh();
                 // An Unban button appears only for active bans, and only while the history could
                 // be read.
                 if (entry.Active && historyError == null) Top(MakeButton(body, Russian ? "Разбанить" : "Unban", () => ShowUnban(entry)).transform as RectTransform, -196, y + 24, -4, 54, true);
@@ -423,7 +422,7 @@ namespace LocalLobbyBrowser
 
         private void ShowMods(CSteamID lobby, ServerMods remote, ServerMods local)
         {
-            OpenModal(Russian ? "Моды сервера" : "Server mods", 1080, 800); modDialog = modalPanel;
+            OpenModal(Russian ? "Моды сервера" : "Server mods", 1080, 800);
             var help = Label(modalPanel, Russian ? "Нажмите на название, чтобы открыть нужную версию на Thunderstore." : "Click a name to open the required version on Thunderstore.", 24);
             Top(help.rectTransform, 32, 90, -32, 68); help.textWrappingMode = TextWrappingModes.Normal;
             var listRoot = new GameObject("ModsList", typeof(RectTransform), typeof(RectMask2D), typeof(ScrollRect), typeof(Image)).GetComponent<RectTransform>();
@@ -788,8 +787,7 @@ namespace LocalLobbyBrowser
                 Top(meta.rectTransform, -400, 52, -220, 36, true);
                 meta.alignment = TextAlignmentOptions.Right;
                 meta.overflowMode = TextOverflowModes.Ellipsis;
-                Lobby captured = lobby;
-                Button join = MakeButton(row, "Войти", delegate { RequestJoin(captured); });
+                Button join = MakeButton(row, "Войти", delegate { RequestJoin(lobby); });
                 Top(join.transform as RectTransform, -196, 23, -14, 54, true);
                 join.GetComponentInChildren<TMP_Text>(true).fontSize = 28;
                 bool compatible = BrowserPolicy.CanJoin(Application.version, lobby.Version, lobby.Players, lobby.Capacity);
