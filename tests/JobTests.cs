@@ -15,13 +15,13 @@ namespace LobbyBrowser.Tests;
 [BepInEx.BepInPlugin("test.extra", "Extra", "1.0.0")]
 public sealed class ExtraPlugin : BepInEx.BaseUnityPlugin { }
 
-/// <summary>One test a job of shared/JOBS.md, driven through the console's commands.</summary>
+/// <summary>One test a job the plugin does, driven through the console's commands.</summary>
 public class JobTests
 {
     private const string HarmonyId = "local.howtofish.lobbybrowser.management";
 
     [Fact]
-    public void J01_LoadsConfigPatchesAndBanHistory()
+    public void LoadsConfigPatchesAndBanHistory()
     {
         using var game = new Game("BepInEx/config/LobbyBrowser-bans.json", "[{\"Active\":true,\"Name\":\"Alice\",\"Reason\":\"1\",\"SteamId\":\"" + Alice + "\"}]");
         Assert.Contains("Lobby Browser loaded.", game.Log);
@@ -31,7 +31,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J02_JoinScreenHasBrowserAndIdTabs()
+    public void JoinScreenHasBrowserAndIdTabs()
     {
         using var game = new Game();
         string shown = game.Run("click Join Game", "show");
@@ -45,7 +45,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J03_SearchListsOpenLobbiesOfThisVersionMostPlayersFirst()
+    public void SearchListsOpenLobbiesOfThisVersionMostPlayersFirst()
     {
         using var game = new Game();
         string bob = game.Lobby(Bob + " Bob 2 1.0.0");
@@ -66,7 +66,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J04_SearchFieldFiltersByNameOrHostAnyCase()
+    public void SearchFieldFiltersByNameOrHostAnyCase()
     {
         using var game = new Game();
         game.Lobby(Alice + " Alice 4 1.0.0 Pond");
@@ -80,7 +80,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J05_VersionToggleSearchesAgainAndPersists()
+    public void VersionToggleSearchesAgainAndPersists()
     {
         using var game = new Game();
         game.Lobby("76561198000000005 Dave 4 0.9.0 Old lake");
@@ -95,7 +95,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J06_JoinChecksTheLobbyThenTheGameJoinsIt()
+    public void JoinChecksTheLobbyThenTheGameJoinsIt()
     {
         using var game = new Game();
         string pond = game.Lobby(Alice + " Alice 4 1.0.0 Pond");
@@ -107,7 +107,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J07_DifferentModListOpensServerModsDialog()
+    public void DifferentModListOpensServerModsDialog()
     {
         using var game = new Game("mods.yml", "- manifestVersion: 1\n  name: Ann-Rods\n  versionNumber:\n    major: 1\n    minor: 2\n    patch: 0\n- manifestVersion: 1\n  name: Bo-Bait\n  versionNumber:\n    major: 0\n    minor: 1\n    patch: 0\n",
             "web/gcdn.thunderstore.io/live/repository/icons/Ann-Rods-1.2.0.png", "");
@@ -126,7 +126,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J08_CreateWindowOptionsPersist()
+    public void CreateWindowOptionsPersist()
     {
         using var game = new Game();
         string shown = game.Run("click Create Game", "show");
@@ -146,7 +146,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J09_CreatedLobbyTakesTheSlotCount()
+    public void CreatedLobbyTakesTheSlotCount()
     {
         using var game = new Game();
         // The plugin's own once-a-second publish pass is not due yet, so the limit is the prefix's.
@@ -155,7 +155,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_OwnLobbyGetsManifestNameAndIsMadePublic()
+    public void OwnLobbyGetsManifestNameAndIsMadePublic()
     {
         using var game = new Game("mods.yml", "- manifestVersion: 1\n  name: Ann-Rods\n  versionNumber:\n    major: 1\n    minor: 2\n    patch: 0\n" +
             "- manifestVersion: 1\n  name: Bo-Bait\n  enabled: false\n  versionNumber:\n    major: 0\n    minor: 1\n    patch: 0\n");
@@ -174,7 +174,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_PlayersPanelSetsEachPlayersVoiceVolume()
+    public void PlayersPanelSetsEachPlayersVoiceVolume()
     {
         using var game = new Game();
         game.Host();
@@ -189,7 +189,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_BanSendsNoticeKicksRecordsAndKicksAgain()
+    public void BanSendsNoticeKicksRecordsAndKicksAgain()
     {
         using var game = new Game();
         game.Host();
@@ -210,7 +210,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_OwnersNoticeToThisUserLeavesAndExplains()
+    public void OwnersNoticeToThisUserLeavesAndExplains()
     {
         using var game = new Game();
         string pond = game.Lobby(Alice + " Alice 4 1.0.0 Pond");
@@ -226,7 +226,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J14_BanHistoryListsNewestFirstAndUnbanCancelsTheKick()
+    public void BanHistoryListsNewestFirstAndUnbanCancelsTheKick()
     {
         using var game = new Game("BepInEx/config/LobbyBrowser-bans.json",
             "[{\"Active\":false,\"BannedUtc\":\"2026-01-02T10:00:00Z\",\"Name\":\"Bob\",\"Reason\":\"3\",\"SteamId\":\"" + Bob + "\"},{\"Active\":true,\"BannedUtc\":\"2026-03-04T10:00:00Z\",\"Name\":\"Alice\",\"Reason\":\"0\",\"SteamId\":\"" + Alice + "\"}]");
@@ -245,7 +245,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J15_LocaleSwitchRelabelsBrowserOptionsPanelAndDialog()
+    public void LocaleSwitchRelabelsBrowserOptionsPanelAndDialog()
     {
         using var game = new Game();
         string shown = game.Run("click Join Game", "locale ru", "show");
@@ -262,7 +262,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J16_DialogBlocksGameInputAndFocusedFieldStopsHoverSelect()
+    public void DialogBlocksGameInputAndFocusedFieldStopsHoverSelect()
     {
         using var game = new Game();
         var hover = AccessTools.Field(typeof(UIButton), "_selectOnPointerEnter");
@@ -279,7 +279,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J18_DestroyingThePluginRemovesItsUiAndPatches()
+    public void DestroyingThePluginRemovesItsUiAndPatches()
     {
         using var game = new Game();
         game.Host();

@@ -4,7 +4,7 @@ using static LobbyBrowser.Tests.Game;
 
 namespace LobbyBrowser.Tests;
 
-/// <summary>The rules, branches and error paths the jobs rest on (J17: the public calls).</summary>
+/// <summary>The rules, branches and error paths the jobs rest on.</summary>
 public class RuleTests
 {
     [Fact]
